@@ -35,7 +35,7 @@ namespace Evritra.Vantage
                 default:
                     ActualClient = new RPcClient86();
                     break;
-                case Arch.Bit64:
+                case Arch.X64:
                     ActualClient = new RPcClient64();
                     break;
                 case Arch.Arm64:
