@@ -10,7 +10,7 @@ using System.Threading;
 using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 
-var endpoint = args.Length > 2 || (args.Length > 1 && args[0] == "serve") ? args[^1] : null;
+var endpoint = args.ElementAtOrDefault(args.FirstOrDefault() == "serve" ? 1 : 2);
 switch (args.FirstOrDefault())
 {
     case "serve":
