@@ -11,6 +11,7 @@ using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 
 var endpoint = args.ElementAtOrDefault(args.FirstOrDefault() == "serve" ? 1 : 2);
+var client = endpoint == null ? new RpcClient() : new RpcClient(endpoint);
 switch (args.FirstOrDefault())
 {
     case "serve":
@@ -53,7 +54,6 @@ switch (args.FirstOrDefault())
         return 0;
 
     case "send" when args.Length > 1:
-        var client = endpoint == null ? new RpcClient() : new RpcClient(endpoint);
         Console.WriteLine("answer: " + client.MakeRequest(args[1], progress =>
         {
             Console.WriteLine("progress: " + progress);
@@ -62,10 +62,9 @@ switch (args.FirstOrDefault())
         return 0;
 
     case "send-raw" when args.Length > 1:
-        var rawClient = endpoint == null ? new RpcClient() : new RpcClient(endpoint);
         try
         {
-            var answer = rawClient.MakeRawRequest(Encoding.UTF8.GetBytes(args[1]), progress =>
+            var answer = client.MakeRawRequest(Encoding.UTF8.GetBytes(args[1]), progress =>
             {
                 Console.WriteLine("progress: " + Convert.ToHexString(progress));
                 return RpcCallbackResult.Success;

@@ -39,13 +39,13 @@ static struct client *running;
 static void set_running(struct client *c, bool on)
 {
     pthread_mutex_lock(&lock);
-    struct client **p = &running;
-    while (*p && *p != c)
-        p = &(*p)->next;
     if (on) {
         c->next = running;
         running = c;
-    } else if (*p) {
+    } else {
+        struct client **p = &running;
+        while (*p != c)
+            p = &(*p)->next;
         *p = c->next;
     }
     pthread_mutex_unlock(&lock);

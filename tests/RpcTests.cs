@@ -166,16 +166,19 @@ public class RpcTests
     {
         var endpoint = NewEndpoint();
         RpcCallbackResult heartBeat = default, heartBeat2 = default;
-        var server = Serve(endpoint, (request, out response, clientPid) =>
+        void Beat()
         {
             heartBeat = RpcServer.MakeHeartBeat();
             heartBeat2 = RpcServer.MakeHeartBeat2();
+        }
+        var server = Serve(endpoint, (request, out response, clientPid) =>
+        {
+            Beat();
             response = "";
             return true;
         }, (request, out response, clientPid) =>
         {
-            heartBeat = RpcServer.MakeHeartBeat();
-            heartBeat2 = RpcServer.MakeHeartBeat2();
+            Beat();
             response = Array.Empty<byte>();
             return true;
         });
