@@ -230,10 +230,11 @@ public class RpcTests
     {
         var client = new RpcClient(NewEndpoint());
 
-        Assert.Equal(@"{""type"":0,""percentage"":0,""errorcode"":1722,""errordesc"":""The RPC server is unavailable."",""payload"":null}",
+        // The system text ends in a line break, which must come escaped to keep the JSON valid.
+        Assert.Equal(@"{""type"":0,""percentage"":0,""errorcode"":1722,""errordesc"":""The RPC server is unavailable.\r\n"",""payload"":null}",
             client.MakeRequest("x"));
         var error = Assert.Throws<Win32Exception>(() => client.MakeRawRequest(new byte[] { 1 }));
         Assert.Equal(1722, error.NativeErrorCode);
-        Assert.Equal("The RPC server is unavailable.", error.Message);
+        Assert.Equal("The RPC server is unavailable.\r\n", error.Message);
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Evritra.Vantage.RpcCommon;
 using System.Text;
+using System.Text.Json;
 
 namespace Evritra.Vantage
 {
@@ -12,6 +13,7 @@ namespace Evritra.Vantage
     internal abstract class AbstractClient
     {
         private const int FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
+        private const int FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
 
         /// <summary>
         /// Cdecl must match the native library's calling convention on every delegate passed to it,
@@ -69,9 +71,9 @@ namespace Evritra.Vantage
             // text callers never see an exception.
             if (result != 0)
             {
-                // The Win32 message is inserted without escaping, so a quote or backslash in it
-                // would break the JSON.
-                response = $"{{\"type\":0,\"percentage\":0,\"errorcode\":{result},\"errordesc\":\"{FormatWin32Message(result)}\",\"payload\":null}}";
+                // The Win32 message is JSON-escaped, so its line break or a quote keeps the JSON
+                // valid.
+                response = $"{{\"type\":0,\"percentage\":0,\"errorcode\":{result},\"errordesc\":\"{JsonEncodedText.Encode(FormatWin32Message(result))}\",\"payload\":null}}";
             }
             return response;
         }
@@ -110,7 +112,7 @@ namespace Evritra.Vantage
         private static string FormatWin32Message(int win32ErrorCode)
         {
             var lpMsgBuf = new StringBuilder(1024);
-            var len = NativeMethods.FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero,
+            var len = NativeMethods.FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, IntPtr.Zero,
                 win32ErrorCode, 0, lpMsgBuf, lpMsgBuf.Capacity, null);
             if (len != 0)
             {

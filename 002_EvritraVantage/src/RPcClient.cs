@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
 using Evritra.Vantage.RpcCommon;
 
 namespace Evritra.Vantage
@@ -150,9 +151,9 @@ namespace Evritra.Vantage
             if (status != 0)
             {
                 // A non-zero status discards any delivered result and returns a JSON error
-                // instead. For status 1722 the text holds "errorcode":1722 and the system message
-                // as errordesc.
-                res = string.Format(@"{{""type"":0,""percentage"":0,""errorcode"":{0},""errordesc"":""{1}"",""payload"":null}}", status, FormatWin32Message(status));
+                // instead. For status 1722 the text holds "errorcode":1722 and the system message,
+                // JSON-escaped, as errordesc.
+                res = string.Format(@"{{""type"":0,""percentage"":0,""errorcode"":{0},""errordesc"":""{1}"",""payload"":null}}", status, JsonEncodedText.Encode(FormatWin32Message(status)));
             }
 
             return res;
@@ -193,11 +194,12 @@ namespace Evritra.Vantage
         private static string FormatWin32Message(int win32ErrorCode)
         {
            StringBuilder sb = new StringBuilder(1024);
-           // Flag 0x1000 asks for the system message text, and language 0 lets the system pick it.
+           // Flag 0x1000 asks for the system message text, 0x200 leaves its inserts unfilled, as
+           // no arguments are given, and language 0 lets the system pick it.
            // With CharSet.Unicode the size counts UTF-16 characters. A zero return means no
            // message was found.
            if (NativeMethods.FormatMessage(
-               0x1000, // FORMAT_MESSAGE_FROM_SYSTEM, 
+               0x1000 | 0x200, // FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS
                IntPtr.Zero, 
                win32ErrorCode, 
                0, 

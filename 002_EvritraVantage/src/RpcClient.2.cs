@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
 
 using Evritra.Vantage.RpcCommon;
 
@@ -75,7 +76,7 @@ namespace Evritra.Vantage
             if (error != 0)
             {
                 // Format error to match what we are sending from .net service side.
-                result = $"{{\"type\":0,\"percentage\":0,\"errorcode\":{error},\"errordesc\":\"{FormatWin32Message(error)}\",\"payload\":null}}";
+                result = $"{{\"type\":0,\"percentage\":0,\"errorcode\":{error},\"errordesc\":\"{JsonEncodedText.Encode(FormatWin32Message(error))}\",\"payload\":null}}";
             }
 
             return result;
@@ -152,11 +153,12 @@ namespace Evritra.Vantage
         private static string FormatWin32Message(int win32ErrorCode)
         {
             const uint FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
+            const uint FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
 
             // FormatMessage writes at most Capacity characters, here 1024.
             var sb = new StringBuilder(1024);
             var result = NativeMethods.FormatMessage(
-                (int)FORMAT_MESSAGE_FROM_SYSTEM,
+                (int)(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS),
                 IntPtr.Zero,
                 win32ErrorCode,
                 0,
