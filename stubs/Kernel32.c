@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows' Kernel32 FormatMessage, as RPcClient.cs imports it (UTF-16 buffer): the
+ * Stand-in for Windows' Kernel32 FormatMessage, as RpcClient.cs imports it (UTF-16 buffer): the
  * system text of the codes that the VantageRpcClient.dll stand-in returns, ending in a line break
  * as Windows' does; 0 for any other code.
  */

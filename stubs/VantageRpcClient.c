@@ -1,6 +1,6 @@
 /*
  * Stand-in for the maker's native VantageRpcClient.dll, which can't be had here: the entry points
- * that RPcClient.cs imports, calling a server of the VantageRpcServer.dll stand-in over the socket
+ * that RpcClient.cs imports, calling a server of the VantageRpcServer.dll stand-in over the socket
  * that rpcwire.h describes.
  */
 #include "rpcwire.h"

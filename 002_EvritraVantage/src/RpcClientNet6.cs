@@ -5,7 +5,7 @@ namespace Evritra.Vantage
     /// <summary>
     /// RPC client for .net6
     /// </summary>
-    internal class RPcClientNet6 : AbstractClient
+    internal class RpcClientNet6 : AbstractClient
     {
          /// <summary>
          /// Build that loads the library by bare name, so the standard DLL search order resolves it

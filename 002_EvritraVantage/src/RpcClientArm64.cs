@@ -4,7 +4,7 @@ namespace Evritra.Vantage
     /// <summary>
     /// RPC client for ARM64
     /// </summary>
-    internal class RPcClientArm64 : AbstractClient
+    internal class RpcClientArm64 : AbstractClient
     {
         /// <summary>
         /// ARM64 build, bound to the library in the arm64 subfolder.

@@ -27,20 +27,20 @@ namespace Evritra.Vantage
             // and load the DLL without an architecture folder.
             if (Environment.Version.Major >= 6)
             {
-                ActualClient = new RPcClientNet6();
+                ActualClient = new RpcClientNet6();
                 return;
             }
             switch (ProcessInfo.ProcessArchitecture)
             {
                 // Any architecture not listed here, x86 included, falls back to the x86 DLL.
                 default:
-                    ActualClient = new RPcClient86();
+                    ActualClient = new RpcClient86();
                     break;
                 case Arch.X64:
-                    ActualClient = new RPcClient64();
+                    ActualClient = new RpcClient64();
                     break;
                 case Arch.Arm64:
-                    ActualClient = new RPcClientArm64();
+                    ActualClient = new RpcClientArm64();
                     break;
             }
         }
@@ -215,7 +215,7 @@ namespace Evritra.Vantage
         #endregion
     }
 
-    internal class RPcClientArm64 : AbstractClient
+    internal class RpcClientArm64 : AbstractClient
     {
         protected static class NativeMethods
         {
@@ -255,7 +255,7 @@ namespace Evritra.Vantage
         }
     }
 
-    internal class RPcClient86 : AbstractClient
+    internal class RpcClient86 : AbstractClient
     {
         protected static class NativeMethods
         {
@@ -287,7 +287,7 @@ namespace Evritra.Vantage
         }
     }
 
-    internal class RPcClient64 : AbstractClient
+    internal class RpcClient64 : AbstractClient
     {
         protected static class NativeMethods
         {
@@ -319,7 +319,7 @@ namespace Evritra.Vantage
         }
     }
     
-    internal class RPcClientNet6 : AbstractClient
+    internal class RpcClientNet6 : AbstractClient
     {
         protected static class NativeMethods
         {

@@ -4,7 +4,7 @@ namespace Evritra.Vantage
     /// <summary>
     /// RPC client for x64
     /// </summary>
-    internal class RPcClient64 : AbstractClient
+    internal class RpcClient64 : AbstractClient
     {
          /// <summary>
          /// x64 build, bound to the library in the x64 subfolder.

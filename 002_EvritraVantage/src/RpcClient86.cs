@@ -4,7 +4,7 @@ namespace Evritra.Vantage
     /// <summary>
     /// RPC client for x86
     /// </summary>
-    internal class RPcClient86 : AbstractClient
+    internal class RpcClient86 : AbstractClient
     {
         /// <summary>
         /// x86 build, bound to the library in the x86 subfolder.
