@@ -116,7 +116,7 @@ namespace Evritra.Vantage
         {
             var assemblyDirectory = Path.GetDirectoryName(typeof(RpcClient).Assembly.Location);
 
-            var vantageRpcClientPath = $"{assemblyDirectory}\\{ProcessInfo.ProcessArchitecture}\\{NativeDllName}";
+            var vantageRpcClientPath = $"{assemblyDirectory}\\{RuntimeInformation.ProcessArchitecture}\\{NativeDllName}";
             // Framework 4.x accepts only the architecture subfolder; newer runtimes also try the
             // assembly folder and then the runtimes layout, in that order.
             if (Environment.Version.Major <= 4)
@@ -135,7 +135,7 @@ namespace Evritra.Vantage
 
                 if (!File.Exists(vantageRpcClientPath))
                 {
-                    vantageRpcClientPath = $"{assemblyDirectory}\\runtimes\\win-{ProcessInfo.ProcessArchitecture}\\native\\{NativeDllName}";
+                    vantageRpcClientPath = $"{assemblyDirectory}\\runtimes\\win-{RuntimeInformation.ProcessArchitecture}\\native\\{NativeDllName}";
                 }
 
                 if (!File.Exists(vantageRpcClientPath))

@@ -30,16 +30,16 @@ namespace Evritra.Vantage
                 ActualClient = new RpcClientNet6();
                 return;
             }
-            switch (ProcessInfo.ProcessArchitecture)
+            switch (RuntimeInformation.ProcessArchitecture)
             {
                 // Any architecture not listed here, x86 included, falls back to the x86 DLL.
                 default:
                     ActualClient = new RpcClient86();
                     break;
-                case Arch.X64:
+                case Architecture.X64:
                     ActualClient = new RpcClient64();
                     break;
-                case Arch.Arm64:
+                case Architecture.Arm64:
                     ActualClient = new RpcClientArm64();
                     break;
             }

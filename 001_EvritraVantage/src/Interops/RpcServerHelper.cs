@@ -28,10 +28,10 @@ namespace Evritra.Vantage.Interops
             {
                 AbstractRpcServer = new RpcServerHelperNet6();
             } else {
-                AbstractRpcServer = ProcessInfo.ProcessArchitecture switch
+                AbstractRpcServer = RuntimeInformation.ProcessArchitecture switch
                 {
-                    Arch.X64 => new RpcServerHelper64(),
-                    Arch.Arm64 => new RpcServerHelperArm64(),
+                    Architecture.X64 => new RpcServerHelper64(),
+                    Architecture.Arm64 => new RpcServerHelperArm64(),
                     _ => new RpcServerHelper86()
                 };
             }
