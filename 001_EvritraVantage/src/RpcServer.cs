@@ -61,13 +61,7 @@ public class RpcServer
             return requestHandler(request, out response, clientPid);
         }
 
-        bool RawRequestDelegate(string request, out string response, long pClient, uint clientPid)
-        {
-            ClientId.Value = pClient;
-            return requestHandler(request, out response, clientPid);
-        }
-
-        bool RequestRpcDelegate(byte[] request, out byte[] response, long client, uint pid)
+        bool RawRequestDelegate(byte[] request, out byte[] response, long client, uint pid)
         {
             ClientId.Value = client;
             return rawRequestHandler(request, out response, pid);
@@ -77,7 +71,7 @@ public class RpcServer
         // finds no handler and returns without sending a response.
         return rawRequestHandler == null
             ? _rpcServerHelper.StartRpcServer(RequestDelegate, null)
-            : _rpcServerHelper.StartRpcServer(RawRequestDelegate, RequestRpcDelegate);
+            : _rpcServerHelper.StartRpcServer(RequestDelegate, RawRequestDelegate);
     }
 
     //
@@ -107,8 +101,7 @@ public class RpcServer
     //     Result.
     public static RpcCallbackResult ReportProgress(string progress)
     {
-        var clientId = ClientId.Value;
-        var result = RpcServerHelper.InvokeRpcCallback(Encoding.UTF8.GetBytes(progress), clientId);
+        var result = RpcServerHelper.InvokeRpcCallback(Encoding.UTF8.GetBytes(progress), ClientId.Value);
         // Native result codes that are not a defined RpcCallbackResult value are reported as
         // Error.
         return Enum.IsDefined(typeof(RpcCallbackResult), result) ? (RpcCallbackResult)result : RpcCallbackResult.Error;
@@ -126,8 +119,7 @@ public class RpcServer
     //     Result.
     public static RpcCallbackResult ReportProgress(byte[] progress)
     {
-        var clientId = ClientId.Value;
-        var result = RpcServerHelper.InvokeRpcCallback(progress, clientId);
+        var result = RpcServerHelper.InvokeRpcCallback(progress, ClientId.Value);
         return Enum.IsDefined(typeof(RpcCallbackResult), result) ? (RpcCallbackResult)result : RpcCallbackResult.Error;
     }
 
@@ -141,10 +133,9 @@ public class RpcServer
     {
         try
         {
-            var clientId = ClientId.Value;
             // Sends the literal text "HeartBeat" through the progress callback, so the client
             // receives it like any other progress payload.
-            var result = RpcServerHelper.InvokeRpcCallback(Encoding.UTF8.GetBytes("HeartBeat"), clientId);
+            var result = RpcServerHelper.InvokeRpcCallback(Encoding.UTF8.GetBytes("HeartBeat"), ClientId.Value);
             return Enum.IsDefined(typeof(RpcCallbackResult), result) ? (RpcCallbackResult)result : RpcCallbackResult.Error;
         }
         catch
