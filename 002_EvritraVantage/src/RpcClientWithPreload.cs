@@ -172,7 +172,7 @@ namespace Evritra.Vantage
             }
             else
             {
-                return $"Unrecognized Win32 error code";
+                return "Unrecognized Win32 error code";
             }
         }
 
